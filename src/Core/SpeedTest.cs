@@ -16,7 +16,7 @@ namespace Uplink.Core;
 public static class SpeedTest
 {
     // Cloudflare's public test host.
-    private const string Host = "https://speed.cloudflare.com";
+    private static string Host => Environment.GetEnvironmentVariable("UPLINK_SPEED_SERVER") ?? "https://speed.cloudflare.com";
     // A single stream tops out around tcp window / round trip, so several streams
     // run at once to fill a fast line.
     private const int DownStreams = 8;     // download streams in parallel
@@ -75,7 +75,7 @@ public static class SpeedTest
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get,
-                "https://speed.cloudflare.com/__down?bytes=" + QuickBytes);
+                Host + "/__down?bytes=" + QuickBytes);
             req.Headers.UserAgent.ParseAdd("Uplink/1.0");
             // ResponseHeadersRead leaves the body on the socket, so the clock starts
             // after the request round trip and measures the transfer itself.

@@ -289,13 +289,13 @@ VALUES (@ts, @kind, @ok, @down, @up, @ping, @jitter, @server, @asn, @ip, @bytes,
 
     // -- alerts --
 
-    /// <summary>Raise an alert, unless one with the same key went out less than <paramref name="cooldownSec"/> seconds ago. True when raised.</summary>
-    public bool AddAlert(string key, int severity, string title, string message, int cooldownSec)
+    /// <summary>Raise an alert, unless one with the same key went out less than <paramref name="cooldown"/> seconds ago. True when raised.</summary>
+    public bool AddAlert(string key, int severity, string title, string message, int cooldown = 0)
     {
         long now = Fmt.Now;
         lock (_gate)
         {
-            using (var c = Cmd("SELECT count(*) FROM alerts WHERE key = @k AND ts > @since", ("@k", key), ("@since", now - cooldownSec)))
+            using (var c = Cmd("SELECT count(*) FROM alerts WHERE key = @k AND ts > @since", ("@k", key), ("@since", now - cooldown)))
                 if (c.ExecuteScalar() is long n && n > 0) return false;
             using var c2 = Cmd("INSERT INTO alerts (ts, key, severity, title, message) VALUES (@ts, @k, @s, @t, @m)",
                                ("@ts", now), ("@k", key), ("@s", severity), ("@t", title), ("@m", message));

@@ -27,7 +27,8 @@ public sealed class Recorder
 
     NetworkInterface? _nic;
     IPAddress? _gateway;
-    private static readonly IPAddress[] InternetHosts = [IPAddress.Parse("1.1.1.1"), IPAddress.Parse("8.8.8.8")];
+    private static readonly IPAddress[] InternetHosts = (Environment.GetEnvironmentVariable("UPLINK_PING_HOSTS") ?? "1.1.1.1,8.8.8.8")
+        .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(IPAddress.Parse).ToArray();
     long _rx, _tx, _movedDown, _movedUp;
     readonly Stopwatch _clock = new();
     bool _haveCounters;
