@@ -45,7 +45,7 @@ public sealed class SeriesData
     public double[][] Cols { get; set; } = Col.Names.Select(_ => Array.Empty<double>()).ToArray();
 }
 
-public sealed class TestResult
+public class TestResult
 {
     public bool Ok { get; set; }
     public double Down { get; set; }
@@ -56,27 +56,18 @@ public sealed class TestResult
     public string Asn { get; set; } = "";
     public string Ip { get; set; } = "";
     public long Bytes { get; set; }
-    public string? Error { get; set; }
+    public string Error { get; set; } = "";
     /// <summary>Seconds the server asked to wait before the next test.</summary>
     public int RetryAfter { get; set; }
 }
 
-public sealed class TestRow
+/// <summary>A test as the <c>tests</c> table keeps it.</summary>
+public sealed class TestRow : TestResult
 {
     public long Id { get; set; }
     public long Ts { get; set; }
     public string Kind { get; set; } = "";
-    public bool Ok { get; set; }
-    public double Down { get; set; }
-    public double Up { get; set; }
-    public double Ping { get; set; }
-    public double Jitter { get; set; }
-    public string Server { get; set; } = "";
-    public string Asn { get; set; } = "";
-    public string Ip { get; set; } = "";
-    public long Bytes { get; set; }
     public bool Busy { get; set; }
-    public string Error { get; set; } = "";
 }
 
 public sealed class OutageRow
