@@ -19,7 +19,7 @@ public sealed class LineChart : FrameworkElement
     public bool Markers;                      // dot every sample (short ranges only)
     public double? Ref;                       // dashed horizontal reference line at this value
     public string RefLabel = "";
-    private static readonly Typeface Face = new("Segoe UI");
+    internal static readonly Typeface Face = new("Segoe UI");
     private Point? _hover;
 
     public LineChart() { Height = 170; MouseMove += (_, e) => { _hover = e.GetPosition(this); InvalidateVisual(); }; MouseLeave += (_, _) => { _hover = null; InvalidateVisual(); }; }
@@ -34,7 +34,7 @@ public sealed class LineChart : FrameworkElement
         => new(s, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, Face, size, brush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
     /// <summary>Rounds a max up to a 1/2/2.5/5 × 10ⁿ bucket so the axis lands on nice numbers.</summary>
-    private static double Nice(double max)
+    internal static double Nice(double max)
     {
         if (max <= 0 || double.IsNaN(max)) return 1;
         double p = Math.Pow(10, Math.Floor(Math.Log10(max)));
@@ -179,8 +179,14 @@ public sealed class LineChart : FrameworkElement
                 dc.DrawEllipse(s.Stroke, null, new Point(px, y(s.Values[i])), 3.5, 3.5);
                 rows.Add((Text((s.Name == "" ? "" : s.Name + "  ") + Format(s.Values[i]), Kit.Fg, 12), s.Stroke));
             }
+        DrawTip(dc, rows, px, hp.Y, top, bottom, right);
+    }
+
+    /// <summary>The hover box beside <paramref name="px"/>: a line per row, with its colour dot.</summary>
+    internal static void DrawTip(DrawingContext dc, List<(FormattedText Text, Brush? Swatch)> rows, double px, double y, double top, double bottom, double right)
+    {
         double bw = rows.Max(r => r.Text.Width) + 32, bh = rows.Sum(r => r.Text.Height + 3) + 12;
-        double bx = px + 12 + bw > right ? px - 12 - bw : px + 12, by = Math.Max(top, Math.Min(hp.Y - bh / 2, bottom - bh));
+        double bx = px + 12 + bw > right ? px - 12 - bw : px + 12, by = Math.Max(top, Math.Min(y - bh / 2, bottom - bh));
         var border = new Pen(Kit.Line, 1);
         border.Freeze();
         dc.DrawRoundedRectangle(Kit.Panel2, border, new Rect(bx, by, bw, bh), 6, 6);

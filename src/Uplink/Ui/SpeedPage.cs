@@ -94,7 +94,7 @@ public sealed class SpeedPage : PageBase
 
         var cfg = App.Data.LoadSettings();
         var all = App.Data.Tests(from, now);
-        var done = App.Data.LastTest(redo: false)?.Id ?? 0;
+        var done = App.Data.LastTest()?.Id ?? 0;
         _lastId = done;
         var ok = all.Where(t => t.Ok).ToList();
 

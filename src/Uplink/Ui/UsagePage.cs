@@ -20,7 +20,7 @@ public sealed class UsagePage : PageBase
     readonly Stat _today = new("Today", 24);
     readonly Stat _week = new("Last 7 days", 24);
     readonly Stat _month = new("Last 30 days", 24);
-    readonly BarChart _chart = new() { Height = 220, Format = v => Fmt.Size(v) };
+    readonly BarChart _chart = new() { Height = 220, Format = v => Fmt.Size(v * 1e6) };
     readonly Table _table = new(("Day", 2, false), ("Downloaded", 1, true),
                                 ("Uploaded", 1, true), ("Total", 1, true));
     long _loadedAt;
@@ -219,7 +219,7 @@ public sealed class SettingsPage : PageBase
                 Kit.T("Speed test results and the outage log are kept permanently. " +
                       "Hourly connection averages are kept for two years.",
                       12, Kit.Faint, wrap: true))),
-            Kit.Row(14, (0.3, 2), save, _saved),
+            Kit.Row(14, [0.3, 2], save, _saved),
             Kit.Titled("Uplink is free", FreeNote()),
             Kit.Titled("Updates", _updates),
             Kit.Titled("Start-up", _autostart),

@@ -21,7 +21,7 @@ namespace Uplink.Ui
         private readonly TextBlock _byDayTitle = Kit.Caption("Average download by day");
         private int _days = 30;
         private readonly TextBlock _adviceTitle = Kit.Caption("Plan advice");
-        private readonly TextBlock _adviceHead  = Kit.T("", 18, demi: true, wrap: true);
+        private readonly TextBlock _adviceHead  = Kit.T("", 18, bold: true, wrap: true);
         private readonly TextBlock _adviceBody  = Kit.T("", 13, wrap: true);
         private readonly TextBlock _adviceNote  = Kit.T("", 12, Kit.Faint, wrap: true);
 
