@@ -50,6 +50,21 @@ public class DbTests
     }
 
     [Fact]
+    public void UsageDaily_adds_up_each_local_day_newest_first()
+    {
+        using var db = Fresh();
+        long yesterday = Fmt.Unix(DateTime.Today.AddDays(-1)), before = Fmt.Unix(DateTime.Today.AddDays(-2));
+        db.InsertRaw(before + 60, Sample(1, 300));
+        db.InsertRaw(yesterday + 60, Sample(1, 100));
+        db.InsertRaw(yesterday + 120, Sample(1, 50));
+        db.Rollup(Db.Minute, 60, Fmt.Now);
+
+        var days = db.UsageDaily(3);
+        Assert.Equal([DateTime.Today.AddDays(-1), DateTime.Today.AddDays(-2)], days.Select(d => d.Day));
+        Assert.Equal([150, 300], days.Select(d => d.Down));
+    }
+
+    [Fact]
     public void Alerts_keep_their_cooldown_and_are_taken_once()
     {
         using var db = Fresh();

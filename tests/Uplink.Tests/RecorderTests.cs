@@ -53,6 +53,23 @@ public class RecorderTests
     }
 
     [Fact]
+    public void Packet_loss_over_ten_minutes_raises_an_alert()
+    {
+        Support.FreshData();
+        using var db = new Db();
+        db.SaveSettings(new Settings { AutoTest = false, QuickCheck = false, LossAlertPct = 5 });
+        long now = Fmt.Now / 10 * 10;
+        for (long ts = now - 590; ts <= now; ts += 10)
+        {
+            var v = new double?[Col.Names.Length];
+            v[6] = 50;
+            db.InsertRaw(ts, v);
+        }
+        using (new Running())
+            Assert.True(Support.WaitFor(() => db.TakeUnshownAlerts().Any(a => a.Key == "loss"), 75));
+    }
+
+    [Fact]
     public void Test_request_runs_a_full_test_against_the_server()
     {
         Support.FreshData();
