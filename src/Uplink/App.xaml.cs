@@ -24,7 +24,6 @@ public partial class App : Application
     {
         base.OnStartup(e);
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
-        Paths.EnsureDataDir();
         Data = new Db();
         SettingsPage.AutostartFirstRun();
         _recorder = new Thread(() => new Recorder("app").Run(_stop.Token)) { IsBackground = true, Name = "Recorder" };
@@ -57,7 +56,8 @@ public partial class App : Application
         {
             long now = Fmt.Now;
             var snap = Data.GetState<Snapshot>("live");
-            _window.Update(new LiveData
+            // In the notification area only the alerts are wanted.
+            if (_window.IsVisible) _window.Update(new LiveData
             {
                 Snap = snap!,
                 Recent = Data.GetSeries(Db.Raw, now - 1800, now),

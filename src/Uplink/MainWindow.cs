@@ -87,7 +87,7 @@ public sealed class MainWindow : Window
     public void Update(LiveData d)
     {
         _latest = d;
-        if (IsVisible) _page.Update(d);
+        _page.Update(d);
     }
 
     public void Open()
