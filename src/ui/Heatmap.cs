@@ -69,7 +69,7 @@ public sealed class Heatmap : FrameworkElement
         int row = Math.Min(6, (int)(hp.Y / ch)), col = Math.Min(23, (int)((hp.X - left) / cw));
         var tip = new List<(FormattedText Text, Brush? Swatch)> { (Text($"{Day(row)} {col:00}:00–{(col + 1) % 24:00}:00", Kit.Dim), null) };
         int n = _count[row, col];
-        tip.Add(n > 0 ? (Text($"{Format(_grid[row, col])}  ·  {n} test{(n == 1 ? "" : "s")}", Kit.Fg, 12), Shade(_grid[row, col] / best))
+        tip.Add(n > 0 ? (Text($"{Format(_grid[row, col])}  ·  {n} test{(n == 1 ? "" : "s")}", Kit.Fg, 12), best > 0 ? Shade(_grid[row, col] / best) : Kit.Panel2)
                       : (Text("No tests in this hour yet", Kit.Fg, 12), null));
         LineChart.DrawTip(dc, tip, left + (col + 0.5) * cw, hp.Y, 0, bottom, w);
     }
