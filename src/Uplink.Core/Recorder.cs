@@ -141,8 +141,8 @@ public sealed class Recorder
         {
             bool first = _minute == 0;
             _minute = min;
-            _db.Rollup(1, 60, now);
-            _db.Rollup(2, 3600, now);
+            _db.Rollup(Db.Minute, 60, now);
+            _db.Rollup(Db.Hour, 3600, now);
             _cfg = _db.LoadSettings();
             if (!first) LossAlert(now); // skip the first pass: the counters it would judge are mid-fill
             long hour = now / 3600;
@@ -290,7 +290,7 @@ public sealed class Recorder
     void LossAlert(long now)
     {
         if (!_cfg.AlertsEnabled || !_online) return;
-        var (loss, seen) = _db.Avg(0, 6, now - 600);
+        var (loss, seen) = _db.Avg(Db.Raw, 6, now - 600);
         if (seen >= 48 && loss >= _cfg.LossAlertPct)
             _db.AddAlert("loss", 1, "Unstable internet connection",
                 $"{loss:0.#}% of test packets were lost over the last 10 minutes.", cooldown: 3600);

@@ -46,14 +46,14 @@ namespace Uplink.Ui
             var now = Core.Fmt.Now;
             var from = now - _hours * 3600L;
             _loadedAt = now;
-            var (kind, step, gap) = _hours switch
+            var (tier, step, gap) = _hours switch
             {
-                1    => (0, 0, 45),
-                24   => (1, 300, 900),
-                168  => (1, 1800, 5400),
-                _    => (2, 0, 10800)
+                1    => (Core.Db.Raw, 0, 45),
+                24   => (Core.Db.Minute, 300, 900),
+                168  => (Core.Db.Minute, 1800, 5400),
+                _    => (Core.Db.Hour, 0, 10800)
             };
-            var s = App.Data.GetSeries(kind, from, now, step);
+            var s = App.Data.GetSeries(tier, from, now, step);
             _latency.GapSec = _loss.GapSec = gap;
 
             _latency.Set(s.Ts, from, now,

@@ -158,7 +158,7 @@ public sealed class OverviewPage : PageBase
         _avg!.Set(today.Count > 0 ? Fmt.Mbps(today.Average(t => t.Down)) : "–",
                   today.Count == 1 ? "1 test" : $"{today.Count} tests");
 
-        var (pct, count) = App.Data.Avg(1, 11, d.Now - 86400);
+        var (pct, count) = App.Data.Avg(Db.Minute, 11, d.Now - 86400);
         _uptime!.Set(count <= 0 ? "–" : (pct * 100).ToString(pct >= 0.9995 ? "0" : "0.00") + "%",
                      count > 0 ? "of " + Fmt.Span(count * 60L) + " recorded" : null,
                      count == 0 || pct >= 0.999 ? null : pct >= 0.99 ? Kit.Watch : Kit.Bad);

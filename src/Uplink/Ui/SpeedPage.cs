@@ -104,16 +104,16 @@ public sealed class SpeedPage : PageBase
             new ChartSeries { Name = "Download", Stroke = Kit.DownColor, Values = ok.Select(t => t.Down).ToArray(), Fill = true },
             new ChartSeries { Name = "Upload", Stroke = Kit.UpColor, Values = ok.Select(t => t.Up).ToArray() });
 
-        var (stepSec, bucketSec) = _hours switch
+        var (tier, bucketSec) = _hours switch
         {
-            24 => (1, 0),
-            24 * 7 => (1, 900),
-            24 * 30 => (2, 0),
-            24 * 90 => (2, 360 * 60),
-            _ => (2, 1440 * 60),
+            24 => (Db.Minute, 0),
+            24 * 7 => (Db.Minute, 900),
+            24 * 30 => (Db.Hour, 0),
+            24 * 90 => (Db.Hour, 360 * 60),
+            _ => (Db.Hour, 1440 * 60),
         };
-        var (qx, qy) = QuickSeries.From(App.Data.GetSeries(stepSec, from, now, bucketSec));
-        _quick.GapSec = Math.Max(bucketSec, stepSec == 1 ? 60 : 3600) * 3;
+        var (qx, qy) = QuickSeries.From(App.Data.GetSeries(tier, from, now, bucketSec));
+        _quick.GapSec = Math.Max(bucketSec, tier == Db.Minute ? 60 : 3600) * 3;
         _quick.Markers = qx.Length <= 120;
         _quick.Ref = _chart.Ref;
         _quick.RefLabel = _chart.RefLabel;

@@ -307,8 +307,8 @@ public sealed class SettingsPage : PageBase
                     $"{Fmt.Size(App.Data.TestBytes(Fmt.Unix(DateTime.Today)))} today" +
                     $"  ·  {Fmt.Size(App.Data.TestBytes(d.Now - 30 * 86400))} in the last 30 days" },
             new[] { "Data used by quick checks",
-                    $"{Fmt.Size(App.Data.QuickCount(Fmt.Unix(DateTime.Today)) * 5e6)} today" +
-                    $"  ·  {Fmt.Size(App.Data.QuickCount(d.Now - 30 * 86400) * 5e6)} in the last 30 days" },
+                    $"{Fmt.Size(App.Data.QuickCount(Fmt.Unix(DateTime.Today)) * SpeedTest.QuickBytes)} today" +
+                    $"  ·  {Fmt.Size(App.Data.QuickCount(d.Now - 30 * 86400) * SpeedTest.QuickBytes)} in the last 30 days" },
             new[] { "Data file", Paths.DbFile },
             new[] { "Data size", Fmt.Size(Db.FileSize()) },
         }, (_, c) => c == 0 ? Kit.Dim : Kit.Fg, "Nothing to show yet.");
