@@ -67,11 +67,11 @@ namespace Uplink.Ui
 
             var ping    = Mean(s.Cols[3]);
             var worst   = s.Cols[4].Where(x => !double.IsNaN(x)).DefaultIfEmpty(double.NaN).Max();
-            var loss2   = Mean(s.Cols[6]);
+            var loss    = Mean(s.Cols[6]);
             var uptime  = Mean(s.Cols[11]);
             _ping  .Set(Core.Fmt.Ms(ping), double.IsNaN(worst) ? null : "worst " + Core.Fmt.Ms(worst) + "  ·  router " + Core.Fmt.Ms(Mean(s.Cols[0])), null);
             _jitter.Set(Core.Fmt.Ms(Mean(s.Cols[5])), "reading-to-reading change", null);
-            _lost  .Set(double.IsNaN(loss2) ? "–" : loss2.ToString(loss2 is > 0 and < 10 ? "0.00" : "0") + "%", null, double.IsNaN(loss2) || loss2 < 0.5 ? null : loss2 < 2 ? Kit.Watch : Kit.Bad);
+            _lost  .Set(double.IsNaN(loss) ? "–" : loss.ToString(loss is > 0 and < 10 ? "0.00" : "0") + "%", null, double.IsNaN(loss) || loss < 0.5 ? null : loss < 2 ? Kit.Watch : Kit.Bad);
             _uptime.Set(double.IsNaN(uptime) ? "–" : (uptime * 100).ToString(uptime >= 0.9995 ? "0" : "0.00") + "%", "while this PC was on", double.IsNaN(uptime) || uptime >= 0.999 ? null : uptime >= 0.99 ? Kit.Watch : Kit.Bad);
 
             var outages = App.Data.Outages(from, 200);

@@ -15,10 +15,10 @@ public sealed class Heatmap : FrameworkElement
 
     public Heatmap() { Height = 7 * 24 + 20; MouseMove += (_, e) => { _hover = e.GetPosition(this); InvalidateVisual(); }; MouseLeave += (_, _) => { _hover = null; InvalidateVisual(); }; }
 
-    public void Set(double[,] grid, int[,] hasData)
+    public void Set(double[,] grid, int[,] counts)
     {
         _grid = grid;
-        _count = hasData;
+        _count = counts;
         InvalidateVisual();
     }
 

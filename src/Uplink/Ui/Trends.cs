@@ -82,14 +82,14 @@ namespace Uplink.Ui
 
             // Rows are days starting on Monday, columns are the 24 hours.
             var grid = new double[7, 24];
-            var hasData = new int[7, 24];
+            var counts = new int[7, 24];
             foreach (var g in tests.GroupBy(t => ((int)t.ts.DayOfWeek + 6) % 7))
                 foreach (var h in g.GroupBy(t => t.ts.Hour))
                 {
                     grid[g.Key, h.Key] = h.Average(t => t.down);
-                    hasData[g.Key, h.Key] = h.Count();
+                    counts[g.Key, h.Key] = h.Count();
                 }
-            _heat.Set(grid, hasData);
+            _heat.Set(grid, counts);
 
             // Up to sixty days is daily bars, beyond that weekly, otherwise longer
             // periods would be a hundred slivers.
