@@ -132,7 +132,7 @@ public static class Kit
 	public static Grid Row(params UIElement[] kids) => Row(14, null, kids);
 
 	// A row of equal stat tiles.
-	public static Grid Tiles(params Stat[] stats) => Row(stats.Select(s => (UIElement)Card(s)).ToArray());
+	public static Grid Tiles(params Stat[] stats) => Row(stats.Select(s => Card(s)).ToArray());
 
 	public static Ellipse Dot(Brush fill, double size = 10)
 	{
@@ -257,12 +257,8 @@ public sealed class Table : Grid
 			RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 			for (var c = 0; c < _cols.Length && c < rows[r].Length; c++)
 			{
-				var text = rows[r][c];
-				double size = 12.5;
-				var brush = color?.Invoke(r, c);
-				if (brush == null)
-					brush = c == 0 ? Kit.Fg : Kit.Dim;
-				Add(Kit.T(text, size, brush), r + 1, c, top: 7, bottom: 0);
+				var brush = color?.Invoke(r, c) ?? (c == 0 ? Kit.Fg : Kit.Dim);
+				Add(Kit.T(rows[r][c], 12.5, brush), r + 1, c, top: 7, bottom: 0);
 			}
 		}
 	}

@@ -169,7 +169,7 @@ public sealed class LineChart : FrameworkElement
         if (i > 0 && Math.Abs(Times[i - 1] - t) < Math.Abs(Times[i] - t)) i--;
         if (Math.Abs(Times[i] - t) > Math.Max(GapSec, (to - from) / 50.0)) return;       // nothing near the cursor
         double px = x(Times[i]);
-        var rule = new Pen(Kit.Faint, 1) { };
+        var rule = new Pen(Kit.Faint, 1);
         rule.Freeze();
         dc.DrawLine(rule, new Point(px, top), new Point(px, bottom));
         var rows = new List<(FormattedText Text, Brush? Swatch)> { (Text(Fmt.Local(Times[i]).ToString(to - from > 86400 ? "ddd d MMM HH:mm" : "HH:mm:ss"), Kit.Dim), null) };

@@ -57,11 +57,11 @@ public sealed class OverviewPage : PageBase
 
         Content = Kit.Stack(14,
             Kit.Row(14, new[] { 1.4, 1 }, Kit.Card(banner), Kit.Card(Kit.Stack(10, _test, _testText, _testMeter))),
-            Kit.Tiles(_down!, _up!, _ping!, _jitter!),
-            Kit.Card(Kit.Stack(0, _quickTitle!, _quick)),
-            Kit.Titled("Traffic on this PC · last 30 minutes", _traffic!),
-            Kit.Titled("Response time · last 30 minutes", _latency!),
-            Kit.Tiles(_avg!, _uptime!, _outages!, _data!));
+            Kit.Tiles(_down, _up, _ping, _jitter),
+            Kit.Card(Kit.Stack(0, _quickTitle, _quick)),
+            Kit.Titled("Traffic on this PC · last 30 minutes", _traffic),
+            Kit.Titled("Response time · last 30 minutes", _latency),
+            Kit.Tiles(_avg, _uptime, _outages, _data));
     }
 
     public override void Shown() => _statsAt = 0;       // refresh the numbers on return
@@ -135,9 +135,9 @@ public sealed class OverviewPage : PageBase
 
         var recent = d.Recent;
         var (qx, qy) = QuickSeries.From(recent);
-        _quickTitle!.Text = cfg.QuickCheck
+        _quickTitle.Text = cfg.QuickCheck
             ? "QUICK CHECK EVERY MINUTE  ·  "
-              + (snap?.QuickMbps is double q ? $"LATEST {Fmt.Mbps(q).ToUpperInvariant()}, {Fmt.Ago(d.Now - snap!.QuickTs).ToUpperInvariant()}  ·  " : "")
+              + (snap?.QuickMbps is double q ? $"LATEST {Fmt.Mbps(q).ToUpperInvariant()}, {Fmt.Ago(d.Now - snap.QuickTs).ToUpperInvariant()}  ·  " : "")
               + "LAST 30 MINUTES"
             : "QUICK CHECK EVERY MINUTE  ·  TURNED OFF IN SETTINGS";
         _quick.Ref = cfg.PlanDown > 0 ? cfg.PlanDown : null;
@@ -155,21 +155,21 @@ public sealed class OverviewPage : PageBase
 
         var since = Fmt.Unix(DateTime.Today);
         var today = App.Data.Tests(since, d.Now).Where(t => t.Ok).ToList();
-        _avg!.Set(today.Count > 0 ? Fmt.Mbps(today.Average(t => t.Down)) : "–",
+        _avg.Set(today.Count > 0 ? Fmt.Mbps(today.Average(t => t.Down)) : "–",
                   today.Count == 1 ? "1 test" : $"{today.Count} tests");
 
         var (pct, count) = App.Data.Avg(Db.Minute, 11, d.Now - 86400);
-        _uptime!.Set(count <= 0 ? "–" : (pct * 100).ToString(pct >= 0.9995 ? "0" : "0.00") + "%",
+        _uptime.Set(count <= 0 ? "–" : (pct * 100).ToString(pct >= 0.9995 ? "0" : "0.00") + "%",
                      count > 0 ? "of " + Fmt.Span(count * 60L) + " recorded" : null,
                      count == 0 || pct >= 0.999 ? null : pct >= 0.99 ? Kit.Watch : Kit.Bad);
 
         var outages = App.Data.Outages(d.Now - 86400, 200);
         var downSec = outages.Sum(o => (o.End ?? d.Now) - Math.Max(o.Start, d.Now - 86400));
-        _outages!.Set(outages.Count.ToString(), outages.Count > 0 ? Fmt.Span(downSec) + " in total" : null,
+        _outages.Set(outages.Count.ToString(), outages.Count > 0 ? Fmt.Span(downSec) + " in total" : null,
                       outages.Count > 0 ? Kit.Watch : null);
 
         var (down, up) = App.Data.UsageSince(since);
-        _data!.Set(Fmt.Size(down + up), Fmt.Size(down) + " down  ·  " + Fmt.Size(up) + " up");
+        _data.Set(Fmt.Size(down + up), Fmt.Size(down) + " down  ·  " + Fmt.Size(up) + " up");
     }
 
     void OnTestClick(object? sender, System.Windows.RoutedEventArgs e)

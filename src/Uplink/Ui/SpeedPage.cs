@@ -94,8 +94,7 @@ public sealed class SpeedPage : PageBase
 
         var cfg = App.Data.LoadSettings();
         var all = App.Data.Tests(from, now);
-        var done = App.Data.LastTest()?.Id ?? 0;
-        _lastId = done;
+        _lastId = App.Data.LastTest()?.Id ?? 0;
         var ok = all.Where(t => t.Ok).ToList();
 
         _chart.Ref = cfg.PlanDown > 0 ? cfg.PlanDown : null;

@@ -70,7 +70,7 @@ namespace Uplink.Ui
             LoadAdvice(cfg, now);
             var tests = App.Data.Tests(Core.Fmt.Unix(DateTime.Today.AddDays(1 - _days)), now).Where(t => t.Ok)
                 .Select(t => (ts: Core.Fmt.Local(t.Ts), down: t.Down)).ToList();
-            Func<double, System.Windows.Media.Brush> bar =
+            Func<double, System.Windows.Media.Brush>? bar =
                 cfg.PlanDown > 0 ? v => Kit.VsPlan(v, cfg.PlanDown) : null;
             double? plan = cfg.PlanDown > 0 ? cfg.PlanDown : null;
             var byHour = tests.GroupBy(t => t.ts.Hour).ToDictionary(g => g.Key, g => g.Average(t => t.down));

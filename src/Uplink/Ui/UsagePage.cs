@@ -50,8 +50,7 @@ public sealed class UsagePage : PageBase
 
         // One row per day for the last 30, zero-filled, so the chart has no gaps.
         var byDay  = App.Data.UsageDaily(30).ToDictionary(r => r.Day.Date, r => (r.Down, r.Up));
-        var (dnD, upD) = App.Data.UsageSince(Fmt.Unix(DateTime.Today));
-        byDay[DateTime.Today] = (dnD, upD);                         // today so far
+        byDay[DateTime.Today] = App.Data.UsageSince(Fmt.Unix(DateTime.Today));   // today so far
         var days = Enumerable.Range(0, 30).Select(i => DateTime.Today.AddDays(i - 29)).ToArray();
         (double Down, double Up) Of(DateTime x) => byDay.GetValueOrDefault(x);
         (double, double) Last(int n) => (days.TakeLast(n).Sum(x => Of(x).Down),
